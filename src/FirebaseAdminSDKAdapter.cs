@@ -50,6 +50,15 @@ namespace Seer.MobileBridge.FirebaseCloudMessagingAdapter
             TraceError("Notification {0} not sent to {1}: {2}", messageId, clientToken, exception);
         }
 
+        /// <summary>
+        /// Raises DeviceTokenExpired when Firebase answered that the token is no longer registered.
+        /// </summary>
+        private void HandleDeviceTokenExpiry(string deviceToken, Exception exception)
+        {
+            if ((exception as FirebaseMessagingException)?.MessagingErrorCode == MessagingErrorCode.Unregistered)
+                DeviceTokenExpired(this, new DeviceTokenEventArgs(deviceToken));
+        }
+
         #endregion
 
         #region Diagnostics
@@ -218,6 +227,7 @@ namespace Seer.MobileBridge.FirebaseCloudMessagingAdapter
             catch (Exception exc)
             {
                 HandleNotificationSendFailure(message.GetHashCode().ToString(), message.Token, exc);
+                HandleDeviceTokenExpiry(message.Token, exc);
             }
         }
                
@@ -230,8 +240,9 @@ namespace Seer.MobileBridge.FirebaseCloudMessagingAdapter
             TraceInformation("Queuing multicast message {0} to {1}: {2}", message.GetHashCode(), target, MessageDataToString(message.Data));
 
             BatchResponse response = await FirebaseMessaging.GetMessaging(s_app).SendMulticastAsync(message);
-            foreach (var result in response.Responses)
+            for (int i = 0; i < response.Responses.Count; i++)
             {
+                var result = response.Responses[i];
                 if (result.IsSuccess)
                 {
                     HandleNotificationSent(message.GetHashCode().ToString(), target, result.MessageId);
@@ -239,6 +250,7 @@ namespace Seer.MobileBridge.FirebaseCloudMessagingAdapter
                 else
                 {
                     HandleNotificationSendFailure(message.GetHashCode().ToString(), target, result.Exception);
+                    HandleDeviceTokenExpiry(message.Tokens[i], result.Exception);
                 }
             }
         }
