@@ -75,8 +75,7 @@ namespace FirebaseCloudMessagingAdapter.Tests
 
         private List<(string Token, JsonElement Message)> WaitForDeliveries(int count)
         {
-            for (int i = 0; i < 100 && _server.Deliveries.Count - _deliveredBefore < count; i++)
-                Thread.Sleep(100);
+            WaitUntil(() => _server.Deliveries.Count - _deliveredBefore >= count);
             return _server.Deliveries.Skip(_deliveredBefore)
                 .Select(d => (d.Token, JsonDocument.Parse(d.Message).RootElement)).ToList();
         }
