@@ -92,9 +92,10 @@ namespace FcmStandIn
                             if (line == null)
                                 return;
                             headers.TryGetValue("content-length", out string length);
-                            byte[] body = ReadExactly(tls, length == null ? 0 : int.Parse(length));
+                            var body = new byte[length == null ? 0 : int.Parse(length)];
+                            tls.ReadExactly(body);
                             string[] request = line.Split(' ');
-                            (int status, string contentType, string content) = Route(host, request[0], request[1], headers, body);
+                            (int status, string contentType, string content) = Route(host, request[0], request[1], headers, Encoding.UTF8.GetString(body));
                             WriteResponse(tls, status, contentType, content);
                         }
                     }
@@ -106,7 +107,7 @@ namespace FcmStandIn
             }
         }
 
-        private (int, string, string) Route(string host, string method, string path, Dictionary<string, string> headers, byte[] body)
+        private (int, string, string) Route(string host, string method, string path, Dictionary<string, string> headers, string body)
         {
             const string json = "application/json; charset=UTF-8";
             if (method != "POST")
@@ -131,11 +132,11 @@ namespace FcmStandIn
 
             if (path.StartsWith("/v1/projects/") && path.EndsWith("/messages:send"))
             {
-                (int status, string content) = Send(path, Encoding.UTF8.GetString(body));
+                (int status, string content) = Send(path, body);
                 return (status, json, content);
             }
             if (path == "/batch")
-                return Batch(headers["content-type"], Encoding.UTF8.GetString(body));
+                return Batch(headers["content-type"], body);
 
             return (404, "text/plain", "Unknown path");
         }
@@ -209,13 +210,6 @@ namespace FcmStandIn
             if (b == -1 && bytes.Count == 0)
                 return null;
             return Encoding.ASCII.GetString(bytes.ToArray()).TrimEnd('\r');
-        }
-
-        private static byte[] ReadExactly(Stream stream, int count)
-        {
-            var buffer = new byte[count];
-            stream.ReadExactly(buffer, 0, count);
-            return buffer;
         }
 
         private static void WriteResponse(Stream stream, int status, string contentType, string content)
