@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Seer.MobileBridge.FirebaseCloudMessagingAdapter
 {
@@ -69,7 +70,7 @@ namespace Seer.MobileBridge.FirebaseCloudMessagingAdapter
 
         public override int GetHashCode()
         {
-            return Id.GetHashCode() ^ DeviceToken.GetHashCode() ^ Username.GetHashCode() ^ Events.GetHashCode();
+            return Id.GetHashCode() ^ DeviceToken.GetHashCode() ^ Username.GetHashCode() ^ Events.Distinct().Aggregate(0, (hash, e) => hash ^ e.GetHashCode());
         }
 
         public override string ToString()

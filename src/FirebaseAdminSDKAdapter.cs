@@ -232,14 +232,24 @@ namespace Seer.MobileBridge.FirebaseCloudMessagingAdapter
         }
                
         /// <summary>
-        /// Each token result is logged, and every line names the whole token list as the target.
+        /// Each token result is logged, and every line names the whole token list as the target. A
+        /// send that fails as a whole is logged once and not rethrown.
         /// </summary>
         private async Task PublishAlarmNotificationAsync(MulticastMessage message)
         {
             string target = $"({string.Join(", ", message.Tokens)})";
             TraceInformation("Queuing multicast message {0} to {1}: {2}", message.GetHashCode(), target, MessageDataToString(message.Data));
 
-            BatchResponse response = await FirebaseMessaging.GetMessaging(s_app).SendMulticastAsync(message);
+            BatchResponse response;
+            try
+            {
+                response = await FirebaseMessaging.GetMessaging(s_app).SendMulticastAsync(message);
+            }
+            catch (Exception exc)
+            {
+                HandleNotificationSendFailure(message.GetHashCode().ToString(), target, exc);
+                return;
+            }
             for (int i = 0; i < response.Responses.Count; i++)
             {
                 var result = response.Responses[i];

@@ -85,8 +85,8 @@ namespace Seer.MobileBridge.FirebaseCloudMessagingAdapter
         }
 
         /// <summary>
-        /// Returns whether a subscription with the same id was present. The replacement is placed
-        /// at the end of the list.
+        /// Returns whether a subscription with the same id was present. Only then is it replaced, and
+        /// the replacement is placed at the end of the list.
         /// </summary>
         public bool Update(FcmSubscription subscription)
         {
@@ -95,8 +95,11 @@ namespace Seer.MobileBridge.FirebaseCloudMessagingAdapter
             {
                 FcmSubscription old = _subscriptions.Find(s => s.Id == subscription.Id);
                 result = old != null;
-                _subscriptions.Remove(old);
-                _subscriptions.Add(subscription);
+                if (result)
+                {
+                    _subscriptions.Remove(old);
+                    _subscriptions.Add(subscription);
+                }
             });
             return result;
         }

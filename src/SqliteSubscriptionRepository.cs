@@ -267,7 +267,7 @@ namespace Seer.MobileBridge.FirebaseCloudMessagingAdapter
             using (SQLiteConnection conn = OpenAndReturnConnection())
             using (SQLiteTransaction tx = conn.BeginTransaction())
             {
-                SQLiteCommand cmd = conn.CreateCommand();
+                using SQLiteCommand cmd = conn.CreateCommand();
                 cmd.Connection = conn;
                 cmd.Transaction = tx;
 
@@ -293,7 +293,7 @@ namespace Seer.MobileBridge.FirebaseCloudMessagingAdapter
 
                         // Events are read with a second query on the same connection inside the
                         // transaction, so they match the subscription rows being read.
-                        SQLiteCommand getEventsCmd = conn.CreateCommand();
+                        using SQLiteCommand getEventsCmd = conn.CreateCommand();
                         getEventsCmd.CommandText = "SELECT event FROM subscribed_events WHERE id = @id";
                         getEventsCmd.Parameters.AddWithValue("@id", id.ToString());
 

@@ -174,6 +174,29 @@ namespace FirebaseCloudMessagingAdapter.Tests
         }
 
         [Fact]
+        public void MulticastThatCannotReachFirebaseIsLoggedAsNotSent()
+        {
+            TextWriter stderr = Console.Error;
+            var error = new StringWriter();
+            new FirebaseAdminSDKAdapter().Stop();
+            HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:1");
+            Console.SetError(error);
+            try
+            {
+                _claims.Grants["alice"] = (1, 7);
+                Subscribe("FCM", ("registered-1", "alice"), ("registered-2", "alice")).PublishAlarmAddedNotification(_alarm);
+                WaitUntil(() => error.ToString().Contains("not sent to (registered-"));
+            }
+            finally
+            {
+                Console.SetError(stderr);
+                HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{_server.Port}");
+                new FirebaseAdminSDKAdapter().Stop();
+            }
+            Assert.Contains("not sent to (registered-", error.ToString());
+        }
+
+        [Fact]
         public void StopDeletesTheAppAndStartCreatesItAgain()
         {
             var publisher = new FirebaseAdminSDKAdapter();

@@ -126,6 +126,8 @@ namespace FirebaseCloudMessagingAdapter.Tests
             Assert.Throws<SubscriptionNotFoundException>(() => handler.UpdateSubscription(first, "bob", new[] { "alarm" }, NoData));
             Assert.True(handler.Unsubscribe(id));
             Assert.False(handler.Unsubscribe(id));
+            Assert.False(repository.Update(new FcmSubscription("token-2", "carol", new[] { "alarm" })));
+            Assert.Equal(0, repository.Count);
         }
 
         [Fact]
@@ -135,6 +137,7 @@ namespace FirebaseCloudMessagingAdapter.Tests
             var subscription = new FcmSubscription(id, "token-1", "alice", new[] { "a", "b" });
 
             Assert.Equal(subscription, new FcmSubscription(id, "token-1", "alice", new[] { "b", "a", "b" }));
+            Assert.Equal(subscription.GetHashCode(), new FcmSubscription(id, "token-1", "alice", new[] { "b", "a", "b" }).GetHashCode());
             Assert.NotEqual(subscription, new FcmSubscription(id, "token-1", "alice", new[] { "a" }));
             Assert.NotEqual(subscription, new FcmSubscription(id, "token-1", "bob", new[] { "a", "b" }));
         }
