@@ -9,11 +9,11 @@ namespace Seer.MobileBridge.FirebaseCloudMessagingAdapter
         /// </summary>
         public static IAlarmSubscriptionHandler Create(IAlarmClaimResolver claimResolver, string serviceId)
         {
-            var firebaseDbFileName = "firebase-cloud-messaging-subscriptions.db";
+            var dbFileName = SqliteSubscriptionRepository.DefaultDbFilename;
             if (serviceId.Equals("APNS"))
-                firebaseDbFileName = "apple-notification-subscriptions.db";
+                dbFileName = "apple-notification-subscriptions.db";
             
-            ISubscriptionRepository subscriptionRepository = CreateSubscriptionRepository(firebaseDbFileName);
+            ISubscriptionRepository subscriptionRepository = CreateSubscriptionRepository(dbFileName);
             var pushNotificationPublisher = new FirebaseAdminSDKAdapter(serviceId);
             
             var subscriptionHandler = new SubscriptionHandler(pushNotificationPublisher, subscriptionRepository, claimResolver, serviceId);
