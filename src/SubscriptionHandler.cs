@@ -137,9 +137,9 @@ namespace Seer.MobileBridge.FirebaseCloudMessagingAdapter
 
         private bool UserHasRight(string username, IAlarm alarm)
         {
-            var iIdentity = new GenericIdentity(username);
-            return _claimResolver.CanViewAlarm(iIdentity, alarm.Camera)
-                && _claimResolver.CanViewAlarmPolicy(iIdentity, alarm.PolicyId);
+            var identity = new GenericIdentity(username);
+            return _claimResolver.CanViewAlarm(identity, alarm.Camera)
+                && _claimResolver.CanViewAlarmPolicy(identity, alarm.PolicyId);
         }
 
 	    private void PublishAlarmChangedNotification(IAlarm alarm, IEnumerable<string> devicesToNotify)
