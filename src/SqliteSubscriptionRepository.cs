@@ -229,7 +229,7 @@ namespace Seer.MobileBridge.FirebaseCloudMessagingAdapter
         public IEnumerable<FcmSubscription> FindAllWithEvent(string evnt)
         {
             return FindWhere(
-                $"id IN (SELECT id FROM subscribed_events WHERE event = @event)",
+                "id IN (SELECT id FROM subscribed_events WHERE event = @event)",
                 dbParams => dbParams.AddWithValue("@event", evnt)
             );
         }
@@ -237,7 +237,7 @@ namespace Seer.MobileBridge.FirebaseCloudMessagingAdapter
         public IEnumerable<FcmSubscription> FindAllWithToken(string deviceToken)
         {
             return FindWhere(
-                $"device_token = @token",
+                "device_token = @token",
                 dp => dp.AddWithValue("@token", deviceToken)
             );
         }
